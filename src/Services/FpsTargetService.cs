@@ -213,7 +213,7 @@ public sealed class FpsTargetService
         string? name = SafeName(pid);
         string? title = SafeTitle(pid);
         string status = ForegroundPid() == pid ? "Active" : "Running";
-        return new FpsTargetInfo(pid, name, title, status);
+        return new FpsTargetInfo(pid, name, title, status, null);
     }
 
     private static bool EqExe(string a, string b)
