@@ -268,7 +268,7 @@ public partial class App : Application
             // The async lambda catches its own exceptions because nothing awaits it.
             _ = main.Dispatcher.BeginInvoke(new Action(async () =>
             {
-                try { await main.CheckForUpdateAsync(silent: false); }
+                try { await main.CheckForUpdateAsync(manual: false); }
                 catch (Exception ex) { Log.Info("Update check skipped: " + ex.GetType().Name + "."); }
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }

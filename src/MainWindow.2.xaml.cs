@@ -7,20 +7,10 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using DragDropEffects = System.Windows.DragDropEffects;
 using MessageBox = System.Windows.MessageBox;
-using Nefarius.ViGEm.Client.Targets;
-using Nefarius.ViGEm.Client.Targets.Xbox360;
 using SystemColors = System.Windows.SystemColors;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using PelsaTo.App.Audio;
-using PelsaTo.App.Capture;
-using PelsaTo.App.Input;
-using PelsaTo.App.Overlay;
-using PelsaTo.App.Settings;
-using PelsaTo.App.System;
-using PelsaTo.App.Translation;
-using PelsaTo.App.Util;
 
 namespace PelsaTo.App
 {

@@ -2,14 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using PelsaTo.App.Capture;
 using PelsaTo.App.Helpers;
-using PelsaTo.App.Hotkeys;
-using PelsaTo.App.Monitoring;
-using PelsaTo.App.Overlay;
-using PelsaTo.App.Settings;
-using PelsaTo.App.UI;
-using PelsaTo.App.Translation;
 using Controls = System.Windows.Controls;
 using WinColor = System.Windows.Media.Color;
 

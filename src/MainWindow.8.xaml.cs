@@ -11,7 +11,7 @@ namespace PelsaTo.App;
 public partial class MainWindow : Window
 {
     /// <summary>Localized text per backend combo token (Japanese / English).</summary>
-    private static readonly Dictionary<string, (string JA, string EN)> _comboLoc = new()
+    private static readonly Dictionary<string, (string Ja, string En)> _comboLoc = new()
     {
         ["Vertical"] = ("縦", "Vertical"),
         ["Horizontal"] = ("横", "Horizontal"),
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     };
 
     /// <summary>Localized UI text (section headers, labels, buttons, checkboxes, link text) keyed by the exact Japanese string.</summary>
-    private static readonly Dictionary<string, (string JA, string EN)> _uiLoc = new()
+    private static readonly Dictionary<string, (string Ja, string En)> _uiLoc = new()
     {
         ["↑ 上へ (Up)"] = ("↑ 上へ", "↑ Up"),
         ["↓ 下へ (Down)"] = ("↓ 下へ", "↓ Down"),
@@ -187,10 +187,10 @@ public partial class MainWindow : Window
     };
 
     /// <summary>UI text lookup.</summary>
-    internal static string LocText(string k) => Loc.T(k);
+    internal static string hx(string k) => Loc.T(k);
 
     /// <summary>最小値の表示文字列（サイズ以上なら「固定」、それ以外は px）。</summary>
-    internal static string MinSizeLabel(double min, double size) => min >= size ? L("固定", "fixed") : $"{min:0} px";
+    internal static string FormatMinFont(double min, double size) => min >= size ? L("固定", "fixed") : $"{min:0} px";
 
     /// <summary>ナビ行: (TabItem の名前, 表示名キー)</summary>
     private static readonly (string Name, string Key)[] NavTabs =

@@ -420,7 +420,7 @@ public partial class MainWindow : Window
     private void PopulateNavOrder()
     {
         if (LstNavOrder is null) return;
-        var titles = NavTabs.ToDictionary(x => x.Name, x => x.Title);
+        var titles = NavTabs.ToDictionary(x => x.Name, x => x.Key);
 
         LstNavOrder.Items.Clear();
         // 現在並んでいるタブ順 = 並べ替え後の順番
