@@ -33,7 +33,7 @@ public partial class AudioMixerWindow : Window
         if (english) { TitleText.Text = "Audio Mixer"; }
         DragHint.ToolTip = english ? "Drag to move" : "ドラッグで移動";
         ResizeGrip.ToolTip = english ? "Drag to resize" : "ドラッグでサイズ変更";
-        _view = new AudioMixerView(svc, MixerHost, english, compact: false);
+        _view = new AudioMixerView(svc, MixerHost, english, showMicBoost: false);
         _savedX = savedX; _savedY = savedY; _savedW = savedW; _savedH = savedH;
         _onSaved = onSaved;
 

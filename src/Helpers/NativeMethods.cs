@@ -201,18 +201,20 @@ public static class NativeMethods
 
     /// <summary>
     /// Full image path of a process, also for elevated ones that MainModule can't open; null when
-    /// the process can't be opened.
+    /// the process can't be opened. Never throws: AudioMixerService calls it outside any try.
     /// </summary>
     public static string? ProcessExePath(int pid)
     {
-        var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (h == IntPtr.Zero) return null;
+        var h = IntPtr.Zero;
         try
         {
+            h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            if (h == IntPtr.Zero) return null;
             var sb = new StringBuilder(1024);
             int size = sb.Capacity;
             return QueryFullProcessImageNameW(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
         }
-        finally { CloseHandle(h); }
+        catch { return null; }
+        finally { if (h != IntPtr.Zero) CloseHandle(h); }
     }
 }
