@@ -396,8 +396,9 @@ public sealed class ScreenTranslateService
             if (!t.ShowBackTranslation) return;
             try
             {
-                // With an auto-detected source the user reads the app's language.
-                string back = string.IsNullOrWhiteSpace(t.OutgoingSourceLanguage) ? Lang : t.OutgoingSourceLanguage;
+                // With an auto-detected source it is read back in the app's own language.
+                string back = !string.IsNullOrWhiteSpace(t.OutgoingSourceLanguage) ? t.OutgoingSourceLanguage
+                    : Lang == "en" ? "en" : "ja";
                 string readBack = (await _translator.TranslateAsync(new[] { translated }, t.OutgoingLanguage, back,
                     CancellationToken.None, t.OutgoingEngine))[0];
                 if (ChatNoticeVisible && _quickCts == mine && _quickOverlay is not null)
