@@ -51,7 +51,12 @@ public sealed class CaptureService
     /// </summary>
     public CaptureResult CaptureRegion(int x, int y, int width, int height)
     {
-        try { return Grab(new Rectangle(x, y, width, height)); }
+        try
+        {
+            // The area picker has only just closed; give the screen a frame to redraw without it.
+            Thread.Sleep(60);
+            return Grab(new Rectangle(x, y, width, height));
+        }
         catch (Exception ex) { return Failed("Region capture failed.", ex); }
     }
 

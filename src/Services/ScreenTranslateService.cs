@@ -141,6 +141,7 @@ public sealed class ScreenTranslateService
             {
                 // Only while the chosen app runs; until then nothing is shown.
                 await RenderLiveAsync(Array.Empty<TranslatedBox>(), t, ct).ConfigureAwait(false);
+                if (ct.IsCancellationRequested) return;
                 SetStatus(L($"画面翻訳: {t.TargetExe} のウィンドウを待っています", $"Screen translation: waiting for the {t.TargetExe} window"));
                 return;
             }
@@ -160,6 +161,7 @@ public sealed class ScreenTranslateService
         if (areas.Count == 0)
         {
             await RenderLiveAsync(Array.Empty<TranslatedBox>(), t, ct).ConfigureAwait(false);
+            if (ct.IsCancellationRequested) return;
             SetStatus(L("画面翻訳: 翻訳範囲が登録されていません", "Screen translation: no regions registered"));
             return;
         }
@@ -184,6 +186,8 @@ public sealed class ScreenTranslateService
         var texts = await TranslateBlocksAsync(blocks, t.TargetLanguage, null, ct).ConfigureAwait(false);
         var boxes = ToBoxes(blocks.Select(b => b.Block).ToList(), texts, screen);
         await RenderLiveAsync(boxes, t, ct).ConfigureAwait(false);
+        // A pass that outlived Stop leaves Stop's "off" status in place.
+        if (ct.IsCancellationRequested) return;
 
         string status = noEngine ? NoEngineText()
             : L($"画面翻訳中: {boxes.Count} 件", $"Screen translation on: {boxes.Count} blocks");
@@ -549,7 +553,7 @@ public sealed class ScreenTranslateService
     }
 
     /// <summary>Screen rectangles of other apps' windows above the target in the z-order.
-    /// Click-through overlays, cloaked and own windows don't cover anything.</summary>
+    /// Click-through overlays, cloaked and own windows and the taskbar don't cover anything.</summary>
     private List<Drawing.Rectangle> CoveringRects(IntPtr target, int pid)
     {
         var list = new List<Drawing.Rectangle>();
@@ -562,6 +566,10 @@ public sealed class ScreenTranslateService
             if ((int)owner == pid) continue;
             if ((NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE) & NativeMethods.WS_EX_TRANSPARENT) != 0) continue;
             if (NativeMethods.DwmGetWindowAttribute(h, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0) continue;
+            // The always-on-top taskbar overlaps a maximised window's invisible border.
+            var cls = new System.Text.StringBuilder(32);
+            NativeMethods.GetClassName(h, cls, cls.Capacity);
+            if (cls.ToString() is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd") continue;
             if (!NativeMethods.GetWindowRect(h, out var r) || r.Right <= r.Left || r.Bottom <= r.Top) continue;
             list.Add(Drawing.Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom));
         }
