@@ -86,7 +86,7 @@ public sealed class CaptureService
         {
             // Checked first so a vanished temp file leaves no empty save folder behind.
             if (!File.Exists(path)) return new CaptureResult(false, null, "The capture file no longer exists.", false);
-            string dest = UniquePath(ResolveSaveDirectory());
+            string dest = RecordingService.UniquePath(ResolveSaveDirectory(), "png");
             File.Copy(path, dest);
             _log.Info("Capture saved: " + dest);
             return new CaptureResult(true, dest, null, true);
@@ -124,7 +124,7 @@ public sealed class CaptureService
         if (rect.Width <= 0 || rect.Height <= 0)
             return new CaptureResult(false, null, "Capture area is empty.", false);
         bool save = !_settings().Capture.DoNotSave;
-        string path = UniquePath(save ? ResolveSaveDirectory() : TempDir);
+        string path = RecordingService.UniquePath(save ? ResolveSaveDirectory() : TempDir, "png");
         using (var bmp = new Bitmap(rect.Width, rect.Height, PixelFormat.Format24bppRgb))
         {
             using (var g = Graphics.FromImage(bmp))
@@ -140,16 +140,5 @@ public sealed class CaptureService
     {
         _log.Error(what, ex);
         return new CaptureResult(false, null, ex.Message, false);
-    }
-
-    /// <summary>The naming RecordingService uses: local time to the second, _1, _2 on a clash.</summary>
-    private static string UniquePath(string dir)
-    {
-        Directory.CreateDirectory(dir);
-        string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        string path = Path.Combine(dir, $"PELSATO_{stamp}.png");
-        int i = 1;
-        while (File.Exists(path)) path = Path.Combine(dir, $"PELSATO_{stamp}_{i++}.png");
-        return path;
     }
 }

@@ -291,7 +291,7 @@ public sealed class RecordingService : IDisposable
     private static ImageCodecInfo JpegEncoder() =>
         ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
 
-    private static string UniquePath(string dir, string ext)
+    internal static string UniquePath(string dir, string ext)
     {
         Directory.CreateDirectory(dir);
         // Names carry local time to the second; a clash within the same second gets a _1, _2
