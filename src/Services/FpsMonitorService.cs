@@ -34,7 +34,7 @@ public sealed class FpsMonitorService : IDisposable
     private long _total;
 
     // The reason is kept as a kind and localized on read, so it follows a language switch.
-    private enum Off { None, NotWindows, NotElevated, Failed, Stopped }
+    private enum Off { None, NotElevated, Failed, Stopped }
     private Off _off;
     private string _failMessage = "";
 
@@ -57,7 +57,6 @@ public sealed class FpsMonitorService : IDisposable
 
     public string? UnavailableReason => _off switch
     {
-        Off.NotWindows => Loc.L("Windows以外", "not Windows"),
         Off.NotElevated => Loc.L("管理者権限なし", "not elevated"),
         Off.Failed => Loc.L("ETWエラー: ", "ETW failed: ") + _failMessage,
         Off.Stopped => Loc.L("ETW停止", "ETW stopped"),
@@ -71,14 +70,6 @@ public sealed class FpsMonitorService : IDisposable
         // The self-test calls Start again after startup did; only the first call opens a session.
         if (_started || _disposed) return;
         _started = true;
-
-        // IsElevated calls advapi32, which only exists on Windows.
-        if (!OperatingSystem.IsWindows())
-        {
-            _off = Off.NotWindows;
-            _log.Info("FPS monitor unavailable: not Windows.");
-            return;
-        }
 
         try
         {

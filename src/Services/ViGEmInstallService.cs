@@ -88,7 +88,6 @@ public sealed class ViGEmInstallService
     /// <summary>Starts the driver's registered uninstaller elevated; the status shows after a restart.</summary>
     public (bool ok, string message) Uninstall()
     {
-        if (!OperatingSystem.IsWindows()) return (false, Loc.L("Windows 専用です", "Windows only"));
         try
         {
             var command = FindUninstallString();
@@ -113,7 +112,6 @@ public sealed class ViGEmInstallService
     // A 32-bit installer registers under WOW6432Node, so both views are searched.
     private static string? FindUninstallString()
     {
-        if (!OperatingSystem.IsWindows()) return null;
         foreach (var root in new[]
                  {
                      @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",

@@ -51,7 +51,6 @@ public sealed class VirtualXInputService : IDisposable
     /// </summary>
     public bool IsDriverInstalled()
     {
-        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ViGEmBus");

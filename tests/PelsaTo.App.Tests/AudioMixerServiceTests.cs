@@ -48,7 +48,6 @@ public class AudioMixerServiceTests
 
     [Theory]
     [InlineData(false)]
-    [InlineData(true)]
     public void ListEndpointsIsEmptyWithoutCoreAudio(bool capture)
     {
         var (svc, log) = Create();

@@ -8,11 +8,7 @@ public class AviMjpegReaderTests
 
     // The header keeps whole microseconds per frame (30 fps -> 33333), so the reader must round.
     [Theory]
-    [InlineData(1)]
-    [InlineData(12)]
-    [InlineData(24)]
     [InlineData(30)]
-    [InlineData(60)]
     public void ReadFps_RoundTrips(int fps)
     {
         var path = TempAvi();

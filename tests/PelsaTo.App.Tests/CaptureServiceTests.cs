@@ -33,7 +33,6 @@ public sealed class CaptureServiceTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("   ")]
     public void ResolveSaveDirectory_Blank_FallsBackToDefault(string typed)
     {

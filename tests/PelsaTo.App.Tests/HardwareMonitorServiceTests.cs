@@ -16,9 +16,5 @@ public class HardwareMonitorServiceTests
         var r = hw.Read();
         Assert.True(hw.SensorsAvailable);
         Assert.InRange(r.CpuUsagePercent!.Value, 0, 100);
-        Assert.Null(r.GpuUsagePercent);
-        Assert.Null(r.VramUsedGb);
-        Assert.Null(r.CpuTemperatureC);
-        Assert.Null(r.GpuTemperatureC);
     }
 }

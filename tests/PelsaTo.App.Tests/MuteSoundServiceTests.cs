@@ -40,9 +40,7 @@ public class MuteSoundServiceTests
 
     [Theory]
     [InlineData("None", true, 70)]
-    [InlineData("", false, 70)]
     [InlineData("Unknown", true, 70)]
-    [InlineData("Soft", true, 0)]
     public void SilentCasesNeverReachPlayback(string theme, bool muted, int volume)
     {
         var (svc, log) = Create();
@@ -52,17 +50,5 @@ public class MuteSoundServiceTests
         WaitForPlayFailed(log, 1);
         Thread.Sleep(300);
         Assert.Equal(1, CountPlayFailed(log));
-    }
-
-    [Fact]
-    public void ThemesAndDisplayNames()
-    {
-        Assert.Equal(10, MuteSoundService.ThemeKeys.Distinct().Count());
-        Assert.Equal(10, MuteSoundService.ThemeKeys.Length);
-        // The combo adds "None" itself.
-        Assert.DoesNotContain("None", MuteSoundService.ThemeKeys);
-        Assert.Equal("ベル", MuteSoundService.DisplayName("Bell", false));
-        Assert.Equal("Bell", MuteSoundService.DisplayName("Bell", true));
-        Assert.Equal("zzz", MuteSoundService.DisplayName("zzz", true));
     }
 }

@@ -27,6 +27,7 @@ public class RecSoundServiceTests
         foreach (var key in RecSoundService.ThemeKeys) { snd.Play(key, true, 70); snd.Play(key, false, 70); }
         int expected = 2 * RecSoundService.ThemeKeys.Length;
         for (int i = 0; i < 50 && CountPlays(Log()) < expected; i++) Thread.Sleep(100);
+        Assert.Equal(expected, CountPlays(Log()));
         Assert.DoesNotContain("Rec sound synth failed", Log());
     }
 

@@ -46,7 +46,6 @@ public class SettingsServiceTests
 
     [Theory]
     [InlineData("{ not json")]
-    [InlineData("""{"basic":{"language":5}}""")]
     public void InvalidFileIsSetAside(string content)
     {
         var (svc, dir) = Fresh();

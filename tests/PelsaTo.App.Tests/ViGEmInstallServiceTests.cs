@@ -24,12 +24,4 @@ public sealed class ViGEmInstallServiceTests
         Assert.False(ok);
         Assert.Contains(throws ? "offline" : "404", message);
     }
-
-    [Fact]
-    public void Uninstall_OffWindows_ReturnsFalseWithAMessage()
-    {
-        var (ok, message) = new ViGEmInstallService(new LoggingService()).Uninstall();
-        Assert.False(ok);
-        Assert.NotEmpty(message);
-    }
 }

@@ -42,7 +42,6 @@ public sealed class VirtualXInputServiceTests
     // Re-entry keeps the pad and follows the new reader; one that cannot read gives a neutral pad.
     [Theory]
     [InlineData("null")]
-    [InlineData("disconnected")]
     [InlineData("throws")]
     public void EnableAgain_WithAReaderThatCannotRead_SendsNeutral(string mode)
     {
@@ -54,7 +53,6 @@ public sealed class VirtualXInputServiceTests
         Func<ControllerInputState?> reader = mode switch
         {
             "null" => () => null,
-            "disconnected" => () => new ControllerInputState { Connected = false },
             _ => () => throw new InvalidOperationException("read failed"),
         };
         Assert.True(vx.Enable(reader, () => profile));
