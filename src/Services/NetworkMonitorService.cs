@@ -94,8 +94,9 @@ namespace PelsaTo.App.Services
             {
                 // && binds tighter than ||. Re-select when there is no adapter, it isn't Up, or a
                 // pin is set and differs from the current one. With no pin, a working auto-picked
-                // adapter is kept.
-                if (_nic == null || _nic.OperationalStatus != OperationalStatus.Up ||
+                // adapter is kept. The status comes from a fresh list, as an adapter object keeps
+                // the status it had when it was listed.
+                if (_nic == null || !NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Id == _nic.Id && n.OperationalStatus == OperationalStatus.Up) ||
                     !string.Equals(_nic.Name, _preferredAdapter(), StringComparison.OrdinalIgnoreCase) &&
                     !string.IsNullOrWhiteSpace(_preferredAdapter()))
                 {
