@@ -1112,6 +1112,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
+            ReacquireSingleInstance();
             Log.Error("Restart failed.", ex);
         }
         finally

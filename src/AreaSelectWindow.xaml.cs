@@ -251,6 +251,8 @@ public partial class AreaSelectWindow : Window
         foreach (var g in _grips) g.Visibility = Visibility.Collapsed;
         SelRect.Visibility = Visibility.Collapsed;
         SizeReadout.Visibility = Visibility.Collapsed;
+        // Unpositioned again, so Enter before a new drag cancels instead of taking the ratio rect.
+        SelRect.ClearValue(Canvas.LeftProperty);
     }
 
     private void MoveRect(double dx, double dy)

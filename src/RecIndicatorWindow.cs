@@ -153,9 +153,11 @@ public sealed class RecIndicatorWindow : Window
             case "Center": left = px + (pr - px - w) / 2; top = py + (pb - py - h) / 2; break;
             default: left = pr - w - 12; top = py + 12; break;
         }
-        // The pill is clamped 2 DIP inside the work area. Right and bottom are checked first, so a
-        // pill larger than the area ends pinned to the left or top edge.
-        var work = SystemParameters.WorkArea;
+        // The pill is clamped 2 DIP inside the work area of the monitor that holds the recorded
+        // rectangle. Right and bottom are checked first, so a pill larger than the area ends
+        // pinned to the left or top edge.
+        var wa = System.Windows.Forms.Screen.FromRectangle(_rect).WorkingArea;
+        var work = new Rect(wa.Left * dxScale, wa.Top * dyScale, wa.Width * dxScale, wa.Height * dyScale);
         if (left + w > work.Right) left = work.Right - w - 2;
         if (left < work.Left) left = work.Left + 2;
         if (top + h > work.Bottom) top = work.Bottom - h - 2;

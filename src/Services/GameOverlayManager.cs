@@ -442,10 +442,12 @@ public sealed class GameOverlayManager
 
         var s = _settings().Overlay;
 
-        // The offset is measured from the area's top-left, rounded and clamped at 0. Left 130.4
-        // over area.Left 100 gives 30.
-        var dx = Math.Max(0, Math.Round(ov.Left - area.Left));
-        var dy = Math.Max(0, Math.Round(ov.Top - area.Top));
+        // The offset is measured inward from the preset's corner, as PlaceIn applies it, rounded
+        // and clamped at 0. Left 130.4 over area.Left 100 gives 30 from the left.
+        bool fromRight = s.PositionPreset is "TopRight" or "BottomRight";
+        bool fromBottom = s.PositionPreset is "BottomLeft" or "BottomRight";
+        var dx = Math.Max(0, Math.Round(fromRight ? area.Right - ov.ActualWidth - ov.Left : ov.Left - area.Left));
+        var dy = Math.Max(0, Math.Round(fromBottom ? area.Bottom - ov.ActualHeight - ov.Top : ov.Top - area.Top));
 
         // célfolyamatonkénti eltolás mentése
         s.SetOffsetForExe(ov.TargetExe, dx, dy);

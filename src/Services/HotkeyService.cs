@@ -442,10 +442,13 @@ public sealed class HotkeyService : IDisposable
             return new HotkeyBinding(action, keyText, true, null);
         }
 
+        // Without the message window (Rebind after it failed) there is nothing to register to.
+        if (_source is null) return new HotkeyBinding(action, keyText, false, ErrFailed);
+
         // Ids are never reused. The counter advances even when registration fails.
         int id = _nextId++;
         // MOD_NOREPEAT keeps a held combo from sending repeated WM_HOTKEY messages.
-        if (NativeMethods.RegisterHotKey(_source!.Handle, id, mods | NativeMethods.MOD_NOREPEAT, vk))
+        if (NativeMethods.RegisterHotKey(_source.Handle, id, mods | NativeMethods.MOD_NOREPEAT, vk))
         {
             _idToAction[id] = action;
             _actionToId[action] = id;

@@ -12,7 +12,7 @@ namespace PelsaTo.App.Services
         private readonly NetworkMonitorService _net;
         private readonly LoggingService _log;
         private System.Threading.Timer? _timer;
-        private volatile bool _sampling;
+        private int _sampling;
         private int _intervalMs = 1000;
         private bool _active = true; // false while the window is hidden / asleep (poll idle)
 
@@ -58,8 +58,7 @@ namespace PelsaTo.App.Services
         {
             // Timer callbacks can run in parallel on pool threads when a read outlasts the
             // interval. Ticks that arrive during a read are dropped, not queued.
-            if (_sampling) return; // skip overlapping ticks if a read is slow
-            _sampling = true;
+            if (Interlocked.Exchange(ref _sampling, 1) == 1) return; // skip overlapping ticks if a read is slow
             try
             {
                 var hw = _hw.Read();
@@ -88,7 +87,7 @@ namespace PelsaTo.App.Services
             {
                 _log.Warn($"Monitoring tick failed: {ex.Message}");
             }
-            finally { _sampling = false; }
+            finally { Volatile.Write(ref _sampling, 0); }
         }
 
         public void Dispose()

@@ -80,7 +80,7 @@ public sealed class OcrPackService(LoggingService log)
             _log.Info($"OCR pack {verb} {langTag}: launching elevated…");
             // Shell execute is required for the runas verb, so output cannot be redirected; the
             // script reports back through the result file instead.
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc is null) return (false, "could not start the installer");
 
             // Cancelling writes the flag file, which the elevated script checks every 400 ms

@@ -148,8 +148,10 @@ public sealed class RecordingService : IDisposable
         }
         catch (Exception ex)
         {
-            // Any exception ends capture, but IsRecording stays true until Stop is called.
+            // Any exception ends capture. Stop runs off this thread, since it joins it, so the file
+            // is finalized and StateChanged tells callers that the recording ended.
             _log.Warn("Recording loop ended: " + ex.Message);
+            ThreadPool.QueueUserWorkItem(_ => Stop());
         }
     }
 

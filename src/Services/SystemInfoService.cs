@@ -188,8 +188,8 @@ public sealed class SystemInfoService
     /// </summary>
     static string DdrType(string? smbios) => smbios switch
     {
-        "20" => "DDR",
-        "21" => "DDR2",
+        "18" => "DDR",
+        "19" => "DDR2",
         "24" => "DDR3",
         "26" => "DDR4",
         "34" => "DDR5",
