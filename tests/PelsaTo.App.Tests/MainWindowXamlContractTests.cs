@@ -13,7 +13,7 @@ public class MainWindowXamlContractTests
     static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
     static readonly string Src = FindSrc();
     static readonly XDocument Xaml = XDocument.Load(Path.Combine(Src, "MainWindow.xaml"));
-    static readonly string Code8 = File.ReadAllText(Path.Combine(Src, "MainWindow.8.xaml.cs"));
+    static readonly string Texts = File.ReadAllText(Path.Combine(Src, "MainWindow.Texts.cs"));
 
     static string FindSrc()
     {
@@ -24,18 +24,18 @@ public class MainWindowXamlContractTests
 
     static string Unescape(string s) => Regex.Replace(s, @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 
-    /// <summary>The keys of one of MainWindow.8's dictionaries.</summary>
+    /// <summary>The keys of one of MainWindow.Texts' dictionaries.</summary>
     static HashSet<string> Keys(string field)
     {
-        var start = Code8.IndexOf(field + " = new()", StringComparison.Ordinal);
-        var body = Code8[start..Code8.IndexOf("};", start, StringComparison.Ordinal)];
+        var start = Texts.IndexOf(field + " = new()", StringComparison.Ordinal);
+        var body = Texts[start..Texts.IndexOf("};", start, StringComparison.Ordinal)];
         return Regex.Matches(body, @"^\s*\[""((?:[^""\\]|\\.)*)""\]", RegexOptions.Multiline).Select(m => Unescape(m.Groups[1].Value)).ToHashSet();
     }
 
     static string[] Names(string field)
     {
-        var start = Code8.IndexOf(field, StringComparison.Ordinal);
-        var body = Code8[start..Code8.IndexOf("};", start, StringComparison.Ordinal)];
+        var start = Texts.IndexOf(field, StringComparison.Ordinal);
+        var body = Texts[start..Texts.IndexOf("};", start, StringComparison.Ordinal)];
         return Regex.Matches(body, @"""(Tab\w+)""").Select(m => m.Groups[1].Value).ToArray();
     }
 
