@@ -283,8 +283,8 @@ public partial class App : Application
         // SaveProblem.
         SettingsService.SaveProblem += blocked => Dispatcher.BeginInvoke(() =>
             Tray?.Notify("PELSATO", blocked
-                ? Lx("設定ファイルを読み込めなかったため、この起動中の変更は保存されません（ファイルはそのまま残しています）。PELSATO を再起動してください。", "Couldn't read the settings file, so changes won't be saved this session (the file itself is left untouched). Please restart PELSATO.")
-                : Lx("設定を保存できませんでした。", "Couldn't save the settings.")));
+                ? L("設定ファイルを読み込めなかったため、この起動中の変更は保存されません（ファイルはそのまま残しています）。PELSATO を再起動してください。", "Couldn't read the settings file, so changes won't be saved this session (the file itself is left untouched). Please restart PELSATO.")
+                : L("設定を保存できませんでした。", "Couldn't save the settings.")));
         // A problem found during Load happened before the handler above existed; this reports it
         // now.
         SettingsService.ReportIfBlocked();
@@ -443,7 +443,7 @@ public partial class App : Application
         {
             // "full" records the primary screen only.
             var screen = Forms.Screen.PrimaryScreen?.Bounds ?? Rectangle.Empty;
-            if (screen.Width <= 0) { _mainWindow?.NotifyInfo(Lx("画面サイズを取得できません。", "Could not determine screen size.")); return; }
+            if (screen.Width <= 0) { _mainWindow?.NotifyInfo(L("画面サイズを取得できません。", "Could not determine screen size.")); return; }
             rect = screen;
         }
         else if (mode == "region")
@@ -451,7 +451,7 @@ public partial class App : Application
             var rr = PickRegion("recordRegion");
             // PickRegion also returns null when another capture flow holds the busy flag; that
             // shows here as cancelled.
-            if (!rr.HasValue || rr.Value.Width <= 0) { _mainWindow?.NotifyInfo(Lx("録画をキャンセルしました。", "Recording cancelled.")); return; }
+            if (!rr.HasValue || rr.Value.Width <= 0) { _mainWindow?.NotifyInfo(L("録画をキャンセルしました。", "Recording cancelled.")); return; }
             rect = new Rectangle(rr.Value.X, rr.Value.Y, rr.Value.Width, rr.Value.Height);
         }
         else if (mode == "window")
@@ -461,7 +461,7 @@ public partial class App : Application
             var fg = NativeMethods.GetForegroundWindow();
             // The settings window itself is refused as a target.
             if (fg == IntPtr.Zero || fg == self || !NativeMethods.GetWindowRect(fg, out var rRect))
-            { _mainWindow?.NotifyInfo(Lx("対象ウィンドウを取得できません（PELSATO以外を前面に）。", "Could not get the target window (focus a non-PELSATO window).")); return; }
+            { _mainWindow?.NotifyInfo(L("対象ウィンドウを取得できません（PELSATO以外を前面に）。", "Could not get the target window (focus a non-PELSATO window).")); return; }
             rect = Rectangle.FromLTRB(rRect.Left, rRect.Top, rRect.Right, rRect.Bottom);
         }
         else return;
@@ -474,9 +474,9 @@ public partial class App : Application
             PlayRecordSound(start: true);
             ShowRecordIndicator(rect); // pass the captured rect so the REC widget avoids it
             ShowRegionFrame(rect);     // thin frame around the captured area
-            if (Settings.Basic.Notifications) Tray?.Notify("PELSATO", Lx("録画を開始しました。", "Recording started."));
+            if (Settings.Basic.Notifications) Tray?.Notify("PELSATO", L("録画を開始しました。", "Recording started."));
         }
-        else _mainWindow?.NotifyInfo(Lx("録画開始に失敗: ", "Recording failed: ") + result.Error);
+        else _mainWindow?.NotifyInfo(L("録画開始に失敗: ", "Recording failed: ") + result.Error);
     }
 
     public void StopRecording()
@@ -488,9 +488,9 @@ public partial class App : Application
         HideRegionFrame();
         PlayRecordSound(start: false);
         if (result.Success && Settings.Basic.Notifications)
-            Tray?.Notify("PELSATO", Lx("録画を保存しました: " + System.IO.Path.GetFileName(result.Path), "Recording saved: " + System.IO.Path.GetFileName(result.Path)));
+            Tray?.Notify("PELSATO", L("録画を保存しました: " + System.IO.Path.GetFileName(result.Path), "Recording saved: " + System.IO.Path.GetFileName(result.Path)));
         // In-app confirmation: tray balloons aren't reliably visible everywhere.
-        if (result.Success) _mainWindow?.NotifyInfo(Lx("録画を保存しました: " + result.Path, "Recording saved: " + result.Path));
+        if (result.Success) _mainWindow?.NotifyInfo(L("録画を保存しました: " + result.Path, "Recording saved: " + result.Path));
     }
 
     private void PlayRecordSound(bool start)
@@ -578,7 +578,7 @@ public partial class App : Application
                 if (++ticks >= 20) HideOverlayPreview(); // ~10s
             };
             _overlayPreviewTimer.Start();
-            _mainWindow?.NotifyInfo(Lx("オーバーレイをプレビュー表示中（約10秒・もう一度押すと消えます）。", "Previewing the overlay (~10s; press again to close)."));
+            _mainWindow?.NotifyInfo(L("オーバーレイをプレビュー表示中（約10秒・もう一度押すと消えます）。", "Previewing the overlay (~10s; press again to close)."));
         }
         catch (Exception ex) { Log.Warn("Overlay preview failed: " + ex.Message); }
     }
@@ -966,7 +966,7 @@ public partial class App : Application
         }
     }
 
-    private static string Lx(string ja, string en) => Loc.L(ja, en);
+    private static string L(string ja, string en) => Loc.L(ja, en);
 
     public static bool IsElevated()
     {
@@ -1021,13 +1021,13 @@ public partial class App : Application
             ReacquireSingleInstance();
             // User cancelled UAC.
             Log.Info("Elevation cancelled by user.");
-            _mainWindow?.NotifyInfo(Lx("管理者昇格はキャンセルされました。", "Elevation cancelled."));
+            _mainWindow?.NotifyInfo(L("管理者昇格はキャンセルされました。", "Elevation cancelled."));
         }
         catch (Exception ex)
         {
             ReacquireSingleInstance();
             Log.Error("RestartAsAdmin failed.", ex);
-            _mainWindow?.NotifyInfo(Lx("管理者再起動に失敗しました: ", "Restart failed: ") + ex.Message);
+            _mainWindow?.NotifyInfo(L("管理者再起動に失敗しました: ", "Restart failed: ") + ex.Message);
         }
         finally
         {
@@ -1224,12 +1224,12 @@ public partial class App : Application
                     sel.SelectionPx.Width, sel.SelectionPx.Height);
                 _mainWindow?.NotifyCaptureResult(r);
             }
-            else _mainWindow?.NotifyInfo(Lx("領域キャプチャをキャンセルしました。", "Area capture cancelled."));
+            else _mainWindow?.NotifyInfo(L("領域キャプチャをキャンセルしました。", "Area capture cancelled."));
         }
         catch (Exception ex)
         {
             Log.Error("Area capture flow failed.", ex);
-            _mainWindow?.NotifyInfo(Lx("領域キャプチャ失敗: ", "Area capture failed: ") + ex.Message);
+            _mainWindow?.NotifyInfo(L("領域キャプチャ失敗: ", "Area capture failed: ") + ex.Message);
         }
         finally
         {

@@ -201,7 +201,7 @@ public sealed class AudioMixerView : IDisposable
 
         // The boost row appears only when there is a capture device, the option is on and the
         // snapshot has boost info.
-        if (snap.Capture is { } micDevice && _showMicBoost)
+        if (snap.Capture is not null && _showMicBoost)
         {
             var boost = snap.MicrophoneBoost;
             if (boost != null)

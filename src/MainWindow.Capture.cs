@@ -56,7 +56,7 @@ public partial class MainWindow : Window
                     ? L("保存しました: " + result.Path, "Saved: " + result.Path)
                     : L("キャプチャしました（保存しない設定）。", "Captured (not saved)."))
                 : L("失敗: " + result.Error, "Failed: " + result.Error);
-            CaptureResult.Foreground = (Brush)(result.Success ? Brushes.LightGreen : Brushes.IndianRed);
+            CaptureResult.Foreground = result.Success ? Brushes.LightGreen : Brushes.IndianRed;
 
             if (Settings.Basic.Notifications)
                 _app.Tray?.Notify("PELSATO", result.Success

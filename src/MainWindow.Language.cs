@@ -29,15 +29,15 @@ namespace PelsaTo.App
             LocalizeStatics(this);
 
             // Sidebar categories
-            NavTxtBasic.Text = hx("tab.basic");
-            NavTxtMonitoring.Text = hx("tab.monitoring");
-            NavTxtCapture.Text = hx("tab.capture");
-            NavTxtController.Text = hx("tab.controller");
-            NavTxtHotkeys.Text = hx("tab.hotkeys");
-            NavTxtPcSpec.Text = hx("tab.pcSpec");
-            NavTxtTranslate.Text = hx("tab.translate");
-            NavTxtAudio.Text = hx("tab.audio");
-            NavTxtAbout.Text = hx("tab.about");
+            NavTxtBasic.Text = T("tab.basic");
+            NavTxtMonitoring.Text = T("tab.monitoring");
+            NavTxtCapture.Text = T("tab.capture");
+            NavTxtController.Text = T("tab.controller");
+            NavTxtHotkeys.Text = T("tab.hotkeys");
+            NavTxtPcSpec.Text = T("tab.pcSpec");
+            NavTxtTranslate.Text = T("tab.translate");
+            NavTxtAudio.Text = T("tab.audio");
+            NavTxtAbout.Text = T("tab.about");
 
             BtnCheckUpdate.Content = L("更新を確認", "Check for updates");
             ChkCheckUpdates.Content = L("起動時に新しいバージョンを確認する", "Check for a new version at startup");
@@ -177,62 +177,62 @@ namespace PelsaTo.App
             UpdateTransEngineUi();
             RefreshTranslationUi();
 
-            GrpBasic.Header = hx("grp.basic");
-            LblLanguage.Text = hx("basic.language");
+            GrpBasic.Header = T("grp.basic");
+            LblLanguage.Text = T("basic.language");
             LblUiFont.Text = L("UIフォント", "UI font");
             LblTheme.Text = L("カラーテーマ", "Color theme");
             PopulateThemes();
             LblOverlayFont.Text = L("フォント", "Font");
-            ChkRunAtStartup.Content = hx("basic.runAtStartup");
-            ChkResident.Content = hx("basic.resident");
-            ChkNotifications.Content = hx("basic.notifications");
+            ChkRunAtStartup.Content = T("basic.runAtStartup");
+            ChkResident.Content = T("basic.resident");
+            ChkNotifications.Content = T("basic.notifications");
             // Only set when the process is not elevated. When it is elevated, this method leaves
             // the button's content as it is.
-            if (!App.IsElevated()) BtnRunAsAdmin.Content = hx("basic.elevationBtn");
-            ChkAlwaysAdmin.Content = hx("basic.alwaysAdmin");
-            LblNavOrder.Text = hx("basic.navOrder");
+            if (!App.IsElevated()) BtnRunAsAdmin.Content = T("basic.elevationBtn");
+            ChkAlwaysAdmin.Content = T("basic.alwaysAdmin");
+            LblNavOrder.Text = T("basic.navOrder");
             AdminNote.Text = L("ゲーム中のオーバーレイ表示・ホットキー、FPS計測・CPU温度には管理者権限が必要です（多くのゲームは管理者で動作するため）。本アプリは既定で管理者として起動します。「起動時に管理者として起動する」をOFFにすると通常権限で起動します。",
                 "Drawing over a game, the global hotkeys, FPS and CPU temperature all need Administrator, because most games run elevated themselves. PELSATO starts elevated by default; turn off \"Run as Administrator at startup\" to start it normally.");
             StartupNote.Text = L("自動起動はレジストリ HKCU\\...\\Run に登録します。常駐ONのときはタスクトレイのアイコンから表示・終了できます。",
                 "Starting with Windows is registered under HKCU\\...\\Run. While it stays in the tray, its icon shows or exits it.");
             LblDataDir.Text = L("データの保存場所（設定・ログ）", "Data location (settings & logs)");
 
-            SecDisplay.Header = hx("mon.display");
-            SecItems.Header = hx("mon.items");
-            SecDetect.Header = hx("mon.detect");
+            SecDisplay.Header = T("mon.display");
+            SecItems.Header = T("mon.items");
+            SecDetect.Header = T("mon.detect");
             // ゲーム表示
-            GrpOvDisplay.Header = hx("grp.ovDisplay");
-            GrpOvAppearance.Header = hx("grp.ovAppearance");
-            GrpOvOrder.Header = hx("grp.ovOrder");
+            GrpOvDisplay.Header = T("grp.ovDisplay");
+            GrpOvAppearance.Header = T("grp.ovAppearance");
+            GrpOvOrder.Header = T("grp.ovOrder");
             // モニタリング
-            GrpMonItems.Header = hx("grp.monItems");
-            GrpMonSettings.Header = hx("grp.monSettings");
-            GrpGameMode.Header = hx("grp.gameMode");
+            GrpMonItems.Header = T("grp.monItems");
+            GrpMonSettings.Header = T("grp.monSettings");
+            GrpGameMode.Header = T("grp.gameMode");
             OverlayFontNote.Text = L("一覧はそれぞれの書体で表示されます。既定と「等幅テック」は数字の幅が揃うので、値が変わっても表示位置がずれません。",
                 "Each entry is drawn in its own typeface. The default and \"Tech mono\" keep every digit the same width, so the overlay does not shift as the numbers change.");
-            BtnResetPos.Content = hx("ov.resetPos");
+            BtnResetPos.Content = T("ov.resetPos");
             BtnPreviewOverlay.Content = L("プレビュー表示", "Preview");
-            BtnItemUp.Content = hx("ov.up");
-            BtnItemDown.Content = hx("ov.down");
-            ChkOverlayEnabled.Content = hx("ov.enabled");
-            ChkEditMode.Content = hx("ov.editMode");
-            ChkShowBackground.Content = hx("ov.background");
+            BtnItemUp.Content = T("ov.up");
+            BtnItemDown.Content = T("ov.down");
+            ChkOverlayEnabled.Content = T("ov.enabled");
+            ChkEditMode.Content = T("ov.editMode");
+            ChkShowBackground.Content = T("ov.background");
 
             // キャプチャ
-            BtnScreenshot.Content = hx("cap.screenshot");
-            BtnAreaCapture.Content = hx("cap.area");
-            BtnBrowseDir.Content = hx("cap.browse");
+            BtnScreenshot.Content = T("cap.screenshot");
+            BtnAreaCapture.Content = T("cap.area");
+            BtnBrowseDir.Content = T("cap.browse");
             WindowCaptureNote.Text = L("アクティブなウィンドウ全体をキャプチャするには、ホットキー（ホットキー設定の「ウィンドウキャプチャ」）を使用してください。",
                 "To capture the entire active window, use the hotkey (Hotkeys tab → Window capture).");
 
             // PCスペック
-            BtnLoadSpec.Content = hx("spec.load");
-            BtnCopySpec.Content = hx("spec.copy");
+            BtnLoadSpec.Content = T("spec.load");
+            BtnCopySpec.Content = T("spec.copy");
 
             // コントローラー ／ ホットキー
-            BtnRefreshControllers.Content = hx("common.refresh");
-            ChkXInputEnable.Content = hx("map.xinputEnable");
-            ChkAutoApply.Content = hx("map.autoApply");
+            BtnRefreshControllers.Content = T("common.refresh");
+            ChkXInputEnable.Content = T("map.xinputEnable");
+            ChkAutoApply.Content = T("map.autoApply");
             GrpXInput.Header = L("XInput出力 / スティック・トリガー", "Virtual XInput output");
             XInputWarn.Text = L(
                 "⚠ 物理＋仮想の二重入力に注意：両方が同時に有効だと入力が二重になります。\n" +
@@ -296,7 +296,7 @@ namespace PelsaTo.App
             PopulateRecIndPos();
 
             // ホットキー
-            BtnResetHotkeys.Content = hx("hk.reset");
+            BtnResetHotkeys.Content = T("hk.reset");
 
             ChkHotkeyPriority.Content = L("ホットキーを最優先にする（他アプリより優先・最前面のゲーム中でも有効）",
                 "Give PELSATO hotkeys top priority (override other apps, work over fullscreen games)");

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
     };
 
     /// <summary>UI text lookup.</summary>
-    internal static string hx(string k) => Loc.T(k);
+    internal static string T(string k) => Loc.T(k);
 
     /// <summary>最小値の表示文字列（サイズ以上なら「固定」、それ以外は px）。</summary>
     internal static string FormatMinFont(double min, double size) => min >= size ? L("固定", "fixed") : $"{min:0} px";

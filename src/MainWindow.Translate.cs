@@ -466,7 +466,7 @@ public partial class MainWindow
     {
         // The Chat sub-tab hides the screen-reading groups, since chat translation reads nothing
         // from the screen.
-        bool chat = TransSubTabs.SelectedItem == (object)SecTransChat;
+        bool chat = TransSubTabs.SelectedItem == SecTransChat;
         GrpTransLook.Visibility     = chat ? Visibility.Collapsed : Visibility.Visible;
         GrpReadTranslate.Visibility = chat ? Visibility.Collapsed : Visibility.Visible;
         UpdateChatUi();

@@ -21,7 +21,7 @@ namespace PelsaTo.App
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// The constructor shown leaves this unset, so it must be assigned before Settings is read.
+        /// The constructor leaves this unset, so it must be assigned before Settings is read.
         /// </summary>
         private App _app;
         /// <summary>

@@ -249,10 +249,9 @@ public sealed class HotkeyService : IDisposable
 
     private void HookThreadProc()
     {
-        NativeMethods.MSG peek;
         // Forces creation of this thread's message queue, so PostThreadMessage can succeed once
         // the id is published.
-        NativeMethods.PeekMessage(out peek, IntPtr.Zero, 0, 0, 0);
+        NativeMethods.PeekMessage(out _, IntPtr.Zero, 0, 0, 0);
         _hookThreadId = NativeMethods.GetCurrentThreadId();
         _hookThreadReady.Set();
         Reconcile();
